@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 namespace EvroDor.Services
 {
     internal enum LegState { Incoming, Calling, Ringing, Answering, Connected, Ended }
+    internal enum AnswerResult { Answered, Cancelled, Failed }
 
     internal abstract class CallLeg
     {

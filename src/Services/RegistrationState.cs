@@ -6,6 +6,8 @@ using System;
 
 namespace EvroDor.Services
 {
+    internal enum RegistrationUpdate { Ignored, Renewed, InCall, Idle }
+
     internal sealed class RegistrationState
     {
         public int Generation { get; private set; }

@@ -65,12 +65,14 @@ internal sealed class SipCallLeg : CallLeg
         if (Invitation?.IsCancelled != false) return AnswerResult.Cancelled;
         var accepted = await Agent.Answer(Invitation, OpenMedia());
         if (Invitation.IsCancelled) return AnswerResult.Cancelled;
-        return accepted && Agent.IsCallActive ? AnswerResult.Accepted : AnswerResult.Failed;
+        return accepted && Agent.IsCallActive ? AnswerResult.Answered : AnswerResult.Failed;
     }
 
-    public SipCallLeg(SIPUserAgent agent, SipSettings account, SettingsService settings, LogService log, Action<Action> onCallThread)
+    public SipCallLeg(string id, string number, string name, bool inbound, SIPTransport transport, SipSettings account,
+        SettingsService settings, LogService log, Action<Action> onCallThread)
+        : base(id, number, name, inbound, account.AccountId, account.AccountLabel)
     {
-        Agent = agent; this.account = account; this.settings = settings; this.log = log; this.onCallThread = onCallThread;
+        Agent = new SIPUserAgent(transport, null); this.account = account; this.settings = settings; this.log = log; this.onCallThread = onCallThread;
     }
     public override void OnConnected()
     {

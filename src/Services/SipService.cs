@@ -320,9 +320,9 @@ public sealed class SipService : IDisposable
 
 	internal void Reject(CallLeg leg)
 	{
-		// Only a ringing leg of this account can be rejected. A connected leg must be hung up
+		// Only an incoming leg of this account can be rejected. A connected leg must be hung up
 		// instead.
-		if (leg is { State: LegState.Ringing } && leg.AccountId == AccountId) Calls.End(leg, "rejected");
+		if (leg is { State: LegState.Incoming } && leg.AccountId == AccountId) Calls.End(leg, "rejected");
 	}
 
 	public void Hangup()
@@ -484,7 +484,7 @@ public sealed class SipService : IDisposable
 			r.RegistrationSuccessful += (_, _) => Post(() =>
 			{
 				RegistrationUpdate update = _registration.Success(generation, HasCalls);
-				if (update == RegistrationUpdate.None) return;
+				if (update == RegistrationUpdate.Ignored) return;
 				_log.Debug(update == RegistrationUpdate.Renewed ? "Registration renewed" : "Phone registered");
 				RegistrationStateChanged?.Invoke(this, _registration.Status);
 				// After a first registration, as opposed to a renewal, the public address is
