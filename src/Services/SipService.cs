@@ -322,13 +322,13 @@ public sealed class SipService : IDisposable
 	{
 		// Only an incoming leg of this account can be rejected. A connected leg must be hung up
 		// instead.
-		if (leg is { State: LegState.Incoming } && leg.AccountId == AccountId) Calls.End(leg, "rejected");
+		if (leg is { State: LegState.Incoming } && leg.AccountId == AccountId) Calls.End(leg, "rejected", true);
 	}
 
 	public void Hangup()
 	{
 		// Acts only on the Active slot, never on Other.
-		if (Calls.Active is { } leg && leg.AccountId == AccountId) Calls.End(leg, leg.ConnectedAt is null ? "cancelled" : "answered");
+		if (Calls.Active is { } leg && leg.AccountId == AccountId) Calls.End(leg, leg.ConnectedAt is null ? "cancelled" : "answered", true);
 	}
 
 	public Task SendDtmfAsync(byte tone)
@@ -407,7 +407,7 @@ public sealed class SipService : IDisposable
 			// legs get history records.
 			foreach (CallLeg? leg in new[] { Calls.Other, Calls.Active })
 				if (leg?.AccountId == AccountId && Calls.Owns(leg))
-					Calls.End(leg, leg.ConnectedAt is null ? (leg.Inbound ? "missed" : "cancelled") : "answered");
+					Calls.End(leg, leg.ConnectedAt is null ? (leg.Inbound ? "missed" : "cancelled") : "answered", true);
 		}
 		finally
 		{
@@ -613,8 +613,8 @@ public sealed class SipService : IDisposable
 			!Calls.Consulting) return;
 		// When the transfer is accepted, both legs end. Otherwise only the consultation leg ends
 		// and the caller on the first leg stays connected.
-		if (accepted) Calls.End(primary, "answered");
-		Calls.End(consult, "answered");
+		if (accepted) Calls.End(primary, "answered", true);
+		Calls.End(consult, "answered", true);
 		if (!accepted) Notice?.Invoke("Transfer was not confirmed. You are back with the first caller.");
 	}
 
