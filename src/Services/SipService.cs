@@ -124,7 +124,7 @@ public sealed class SipService : IDisposable
 				if (!string.IsNullOrWhiteSpace(replaces))
 				{
 					SIPRequest copy = request.Copy();
-					request.Header.Replaces = null;
+					copy.Header.Replaces = null;
 					request = copy;
 				}
 				SIPFromHeader caller = request.Header.From;
