@@ -5,6 +5,7 @@
  */
 using System;
 using System.Globalization;
+using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
@@ -50,7 +51,7 @@ namespace EvroDor.Services
             if (!string.Equals(type?.Split(';')[0].Trim(), "message/sipfrag", StringComparison.OrdinalIgnoreCase)) return;
             string[] parts = eventHeader?.Split(';', StringSplitOptions.TrimEntries);
             if (parts is not { Length: >=1 } || !parts[0].Equals("refer", StringComparison.OrdinalIgnoreCase)) return;
-            string id = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.Skip(parts, 1), p => p.StartsWith("id=", StringComparison.OrdinalIgnoreCase));
+            string id = parts.Skip(1).FirstOrDefault(p => p.StartsWith("id=", StringComparison.OrdinalIgnoreCase));
             // The Event id must equal the REFER CSeq, e.g. "refer;id=42" with CSeq 42. A missing
             // id is accepted only when allowed and before any retry.
             if (id == null ? !allowMissingId || _retried : id[3..] != _cseq.ToString(CultureInfo.InvariantCulture)) return;
