@@ -229,14 +229,13 @@ public class MainViewModel : ViewModelBase {
                 _accountManager.UnregisterAccount(SelectedAccount.AccountId);
         });
 
-        // Item1 is the account id and Item2 the status text. IsRegistered becomes true only for
-        // the exact text "Registered". Ids that are not in Accounts are ignored, though the
-        // requery still runs.
+        // IsRegistered becomes true only for the exact status text "Registered". Ids that are not
+        // in Accounts are ignored, though the requery still runs.
         _accountManager.RegistrationStateChanged += (_, e) => RunOnUI(() => {
-            var account = Accounts.FirstOrDefault(a => a.AccountId == e.Item1);
+            var account = Accounts.FirstOrDefault(a => a.AccountId == e.AccountId);
             if(account != null) {
-                account.RegistrationStatus = e.Item2;
-                account.IsRegistered = e.Item2 == "Registered";
+                account.RegistrationStatus = e.Status;
+                account.IsRegistered = e.Status == "Registered";
             }
             CommandManager.InvalidateRequerySuggested();
         });
