@@ -39,7 +39,7 @@ public sealed class SipAccountManager : IDisposable
     /// A retiring service counts as unregistered, so MakeCallAsync will not place calls on an
     /// account that is about to be replaced.
     /// </summary>
-    public bool IsRegistered { get { var service = Selected; return service is { IsRegistered: true, Retiring: false }; } }
+    public bool IsRegistered => Selected is { IsRegistered: true, Retiring: false };
     public event Action? AccountsChanged;
     public event Action<string>? Notice;
     public event EventHandler<(string AccountId, string Status)>? RegistrationStateChanged;

@@ -258,7 +258,6 @@ public sealed class SipService : IDisposable
 			? !Calls.CanAddSecond || Calls.Active?.AccountId != AccountId
 			: Calls.Active is not null)) return false;
 
-		SipSettings sip = Account;
 		// Consultation targets are normalised by TransferNumber, while direct numbers are only
 		// trimmed. An empty result fails before any leg is created.
 		string target = consult ? TransferNumber(number) : number.Trim();
@@ -271,7 +270,7 @@ public sealed class SipService : IDisposable
 		try
 		{
 			Calls.Add(leg, consult);
-			SIPCallDescriptor descriptor = CreateCallDescriptor(sip, target, leg.Id, _publicAddress);
+			SIPCallDescriptor descriptor = CreateCallDescriptor(Account, target, leg.Id, _publicAddress);
 			// One-shot 60-second timer: a period of -1 turns off repeats. It posts to the
 			// dispatcher, and the notice appears only if Calls.DialExpired reports that the dial
 			// timed out.

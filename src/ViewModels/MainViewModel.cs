@@ -288,8 +288,7 @@ public class MainViewModel : ViewModelBase {
     /// </summary>
     private void RefreshAccountList() {
         Accounts.Clear();
-        foreach(var kvp in _accountManager.Accounts) {
-            var service = kvp.Value;
+        foreach(var service in _accountManager.Accounts.Values) {
             if(service.Retiring && !_accountManager.ActiveAccountId.Equals(service.AccountId))
                 continue;
 
