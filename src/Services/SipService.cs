@@ -271,10 +271,10 @@ public sealed class SipService : IDisposable
 		{
 			Calls.Add(leg, consult);
 			SIPCallDescriptor descriptor = CreateCallDescriptor(Account, target, leg.Id, _publicAddress);
-			// One-shot 60-second timer: a period of -1 turns off repeats. It posts to the
+			// One-shot 60-second timer: an infinite period turns off repeats. It posts to the
 			// dispatcher, and the notice appears only if Calls.DialExpired reports that the dial
 			// timed out.
-			leg.DialTimeout = new(_ => { try { Post(() => { if (Calls.DialExpired(leg)) Notice?.Invoke("No answer after 60 seconds."); }); } catch (Exception ex) { _log.Error("Dial timer", ex); } }, null, 60000, -1);
+			leg.DialTimeout = new(_ => { try { Post(() => { if (Calls.DialExpired(leg)) Notice?.Invoke("No answer after 60 seconds."); }); } catch (Exception ex) { _log.Error("Dial timer", ex); } }, null, 60000, Timeout.Infinite);
 			await leg.Agent.InitiateCallAsync(descriptor, leg.OpenMedia());
 			// The outcome comes from the leg's Answered task, which completes after the INVITE has
 			// been sent.
