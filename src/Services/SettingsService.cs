@@ -93,7 +93,7 @@ public sealed class SettingsService
         {
             var account = legacy.DeepClone().AsObject();
             account["AccountId"] ??= Guid.NewGuid().ToString();
-            account["AccountLabel"] ??= account["Username"]?.DeepClone() ?? (JsonNode)"Account 1";
+            account["AccountLabel"] ??= account["Username"]?.DeepClone() ?? "Account 1";
             var existing = accounts.OfType<JsonObject>().FirstOrDefault(a =>
                 JsonNode.DeepEquals(a["AccountId"], account["AccountId"]) ||
                 JsonNode.DeepEquals(a["Username"], account["Username"]) && JsonNode.DeepEquals(a["Server"], account["Server"]) &&
